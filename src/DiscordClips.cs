@@ -1,10 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -227,6 +223,17 @@ namespace ValheimDiscordGifs
             }
             return result.ToString();
         }
+    }
+
+    internal static class ServerConfigPolicy
+    {
+        // The keys of the three Discord sections: the server's admin sets where and how clips are
+        // posted, while each player's capture, files and graphics stay local.
+        private static readonly HashSet<string> Synced = new HashSet<string> {
+            "WebhookUrl", "WebhookName", "DeathMessage", "ManualMessage", "MaxUploadMB", "CooldownSeconds", "TimeoutSeconds",
+            "ManualWebhookUrl", "ManualName", "ManualAvatarUrl", "ManualFooter", "DeathName", "DeathAvatarUrl", "DeathFooter"
+        };
+        public static bool IsSynced(string key) { return Synced.Contains(key); }
     }
 
     public sealed class GifFrame

@@ -823,7 +823,7 @@ namespace ValheimDiscordGifs
             StopRecording();
             if (configWatcher != null) { configWatcher.Dispose(); configWatcher = null; }
             Camera.onPostRender -= OnCameraRendered;
-            if (harmony != null) { harmony.UnpatchSelf(); }
+            if (harmony != null) { harmony.UnpatchAll(harmony.Id); }
             if (!headless)
             {
                 // Outstanding GPU reads finish before the textures they read are released.
