@@ -312,6 +312,8 @@ namespace ValheimDiscordGifs
             if (!SystemInfo.supportsAsyncGPUReadback)
             {
                 Notify("GPU/renderizador sem captura assincrona. Mod desativado nesta sessao.");
+                // Update no longer runs once disabled, so the message is shown here.
+                ShowMessages();
                 enabled = false;
                 return;
             }
@@ -412,6 +414,13 @@ namespace ValheimDiscordGifs
                 StartGifCleanup();
             }
 
+            ShowMessages();
+            // The hotkey is ignored while the configuration window is open.
+            if (recording && !ConfigurationOpen() && hotkey.Value.IsDown()) { SafeCapture("tecla"); }
+        }
+
+        private void ShowMessages()
+        {
             string message;
             // Notify is called from worker tasks. The queued messages are logged and shown here on
             // the main thread.
@@ -424,8 +433,6 @@ namespace ValheimDiscordGifs
                         false, true);
                 }
             }
-            // The hotkey is ignored while the configuration window is open.
-            if (recording && !ConfigurationOpen() && hotkey.Value.IsDown()) { SafeCapture("tecla"); }
         }
 
         private void StartGifCleanup()
