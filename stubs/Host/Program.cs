@@ -137,6 +137,9 @@ public sealed class Host
         MonoBehaviour.all.Clear();
         Camera.all.Clear();
         Chainloader.PluginInfos.Clear();
+        MessageHud.instance = null;
+        Player.m_localPlayer = null;
+        GameCamera.instance = null;
     }
 
     public static void Main(string[] args)
