@@ -96,9 +96,9 @@ namespace ValheimDiscordGifs
                         if (test.ReadByte() != 'M' || test.ReadByte() != 'Z')
                             throw new InvalidDataException("Executavel invalido.");
                     }
-                    foreach (var entry2 in archive.Entries)
+                    foreach (var item in archive.Entries)
                     {
-                        string name = entry2.FullName.Replace('\\', '/').Split('/').Last();
+                        string name = item.FullName.Replace('\\', '/').Split('/').Last();
                         if (name.Equals("LICENSE", StringComparison.OrdinalIgnoreCase) ||
                             name.Equals("LICENSE.txt", StringComparison.OrdinalIgnoreCase) ||
                             name.Equals("COPYING", StringComparison.OrdinalIgnoreCase) ||
@@ -107,7 +107,7 @@ namespace ValheimDiscordGifs
                             string target = Path.Combine(directory, "FFmpeg-" + name);
                             // License files already in the folder are left as they are.
                             if (!File.Exists(target))
-                                await Extract(entry2, target, 1000000, token).ConfigureAwait(false);
+                                await Extract(item, target, 1000000, token).ConfigureAwait(false);
                         }
                     }
                     File.WriteAllText(Path.Combine(directory, "FFmpeg-origem.txt"),

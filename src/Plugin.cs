@@ -32,7 +32,7 @@ namespace ValheimDiscordGifs
         private static Plugin instance;
         private Harmony harmony;
         private ConfigEntry<bool> enabledCapture;
-        private ConfigEntry<bool> death;
+        private ConfigEntry<bool> captureOnDeath;
         private ConfigEntry<bool> flip;
         private ConfigEntry<bool> focusOnly;
         private ConfigEntry<bool> autoDownload;
@@ -229,7 +229,7 @@ namespace ValheimDiscordGifs
             MigrateConfiguration();
             enabledCapture = Bind("01 - Geral", "Enabled", true,
                 "Ativa a captura durante a partida.");
-            death = Bind("01 - Geral", "CaptureOnDeath", true,
+            captureOnDeath = Bind("01 - Geral", "CaptureOnDeath", true,
                 "Gera um GIF antes e depois da morte. Padrao: 2 segundos antes e 2 depois.");
             hotkey = Bind("01 - Geral", "CaptureKey",
                 new KeyboardShortcut(KeyCode.F8), "Salva e envia os segundos anteriores.");
@@ -502,7 +502,7 @@ namespace ValheimDiscordGifs
                 // Capture pauses while the config window is open or the game is unfocused (if
                 // OnlyWhenFocused). It also pauses while the player is dead, except during a
                 // pending death clip, which needs the frames after death.
-                bool hasPlayer = enabledCapture.Value && !ConfigurationOpen()
+                bool shouldRecord = enabledCapture.Value && !ConfigurationOpen()
                     && Player.m_localPlayer != null
                     && (!focusOnly.Value || Application.isFocused)
                     && (Player.m_localPlayer.IsDead() ? deathPending : true);
@@ -513,7 +513,7 @@ namespace ValheimDiscordGifs
                 catch { }
                 if (!available)
                 {
-                    hasPlayer = false;
+                    shouldRecord = false;
                     // The encoder is fetched automatically only when FfmpegPath is left at the
                     // default file name.
                     bool automaticCodec = string.Equals(ffmpeg.Value, "ffmpeg.exe",
@@ -536,7 +536,7 @@ namespace ValheimDiscordGifs
 
                 // StopRecording also empties the ring, so after any pause the buffer refills from
                 // scratch before a clip is allowed.
-                if (!hasPlayer) { if (recording) { StopRecording(); } continue; }
+                if (!shouldRecord) { if (recording) { StopRecording(); } continue; }
                 if (!recording)
                 {
                     recording = true;
@@ -747,7 +747,7 @@ namespace ValheimDiscordGifs
                 Notify("Aguardando a animacao da morte para finalizar o GIF.");
                 return;
             }
-            if (reason == "morte" && !death.Value) { return; }
+            if (reason == "morte" && !captureOnDeath.Value) { return; }
             // Only one export runs at a time.
             if (Volatile.Read(ref exporting) != 0)
             {
@@ -884,7 +884,7 @@ namespace ValheimDiscordGifs
             {
                 // Starting only when no death clip is pending and the player is not yet dead keeps
                 // one coroutine per death.
-                if (Plugin.instance != null && Plugin.instance.death.Value && Plugin.instance.recording
+                if (Plugin.instance != null && Plugin.instance.captureOnDeath.Value && Plugin.instance.recording
                     && !Plugin.instance.deathPending
                     && __instance == Player.m_localPlayer && !__instance.IsDead())
                 {
