@@ -40,10 +40,10 @@ internal static class GifExporter{
  }
 
  internal static async Task<string> MakeGif(GifExportJob job,string work,long limit,CancellationToken token){
-  int width=job.Frames[0].Width,rate=job.Fps;
+  int width=job.Frames[0].Width;
   string output=Path.Combine(work,"preview.gif");
   while(true){
-   string filter=Filter(width,rate,job.Flip);
+   string filter=Filter(width,job.Fps,job.Flip);
    string args="-hide_banner -nostdin -y -loglevel warning -framerate "+job.Fps+" -i frame%05d.jpg -filter_complex \""+filter+"\" -an -t "+GifMath.Number(job.Duration)+" -loop 0 preview.gif";
    if(await Process(work,job.Ffmpeg,args,token).ConfigureAwait(false)!=0)throw new InvalidOperationException("Falha ao gerar GIF.");
    // An empty output counts as too large and triggers a shrink.
@@ -69,7 +69,7 @@ internal static class GifExporter{
    p.Start();Task<string>stderr=p.StandardError.ReadToEndAsync();Stopwatch watch=Stopwatch.StartNew();
    // Each encode gets 120 s. The finally block kills the process if it is still running.
    try{while(!p.WaitForExit(0)){token.ThrowIfCancellationRequested();if(watch.Elapsed.TotalSeconds>120)throw new TimeoutException();await Task.Delay(100,token).ConfigureAwait(false);}
-   string log=Path.Combine(directory,"encoder.log"),stderrText=await stderr.ConfigureAwait(false);File.AppendAllText(log,stderrText);return p.ExitCode;}
+   File.AppendAllText(Path.Combine(directory,"encoder.log"),await stderr.ConfigureAwait(false));return p.ExitCode;}
    finally{if(!p.HasExited){try{p.Kill();}catch{}}}
   }
  }

@@ -213,8 +213,7 @@ namespace ValheimDiscordGifs
             }
             PropertyInfo property = manager.Instance.GetType().GetProperty(
                 "DisplayingWindow", BindingFlags.Public | BindingFlags.Instance);
-            return property != null && property.GetValue(manager.Instance, null) is bool
-                && (bool)property.GetValue(manager.Instance, null);
+            return property != null && property.GetValue(manager.Instance, null) is bool open && open;
         }
 
         private void Awake()
@@ -223,7 +222,7 @@ namespace ValheimDiscordGifs
             // Batch mode or a null graphics device is treated as a server. It only binds and
             // watches config and never captures.
             headless = Application.isBatchMode
-                || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
+                || SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null;
             directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // Migration must run before the Bind calls below.
             MigrateConfiguration();
@@ -543,7 +542,7 @@ namespace ValheimDiscordGifs
                     // Zero makes the first frame after resuming capture at once.
                     nextFrame = 0;
                 }
-                double now = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
+                double now = Clock();
                 // One frame in flight at a time. A slow readback or encode lowers the real frame
                 // rate instead of queuing work.
                 if (now < nextFrame || Volatile.Read(ref pending) != 0) { continue; }
@@ -753,7 +752,7 @@ namespace ValheimDiscordGifs
             {
                 Notify("Um clipe ainda esta sendo processado."); return;
             }
-            double now = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
+            double now = Clock();
             if (now - lastTrigger < cooldown.Value)
             {
                 Notify("Aguarde o intervalo entre clipes."); return;
@@ -803,7 +802,7 @@ namespace ValheimDiscordGifs
             Interlocked.Exchange(ref exporting, 1);
             Task.Run(async () =>
             {
-                try { await GifExporter.Run(job, Notify, lifetime.Token, null); }
+                try { await GifExporter.Run(job, Notify, lifetime.Token); }
                 finally { Interlocked.Exchange(ref exporting, 0); }
             });
         }
