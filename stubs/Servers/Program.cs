@@ -116,9 +116,10 @@ internal static class Servers
         }
         string post = Path.Combine(folder, Interlocked.Increment(ref posts) + "-" + id);
         Directory.CreateDirectory(post);
-        File.WriteAllText(Path.Combine(post, "payload.json"), Encoding.UTF8.GetString(Bytes.GetBytes(payload.Value)));
+        string json = Encoding.UTF8.GetString(Bytes.GetBytes(payload.Value));
+        File.WriteAllText(Path.Combine(post, "payload.json"), json);
         File.WriteAllBytes(Path.Combine(post, Path.GetFileName(file.Key)), Bytes.GetBytes(file.Value));
-        Console.WriteLine("Discord: " + Encoding.UTF8.GetString(Bytes.GetBytes(payload.Value)) + "\n  arquivo " + Path.Combine(post, file.Key) + " (" + file.Value.Length + " bytes)");
+        Console.WriteLine("Discord: " + json + "\n  arquivo " + Path.Combine(post, file.Key) + " (" + file.Value.Length + " bytes)");
         Reply(stream, 200, "application/json", Bytes.GetBytes("{\"id\":\"" + posts + "\",\"webhook_id\":\"" + id + "\"," + payload.Value.Substring(1)));
     }
 
